@@ -24,6 +24,7 @@ namespace CaldeTra.Tests
                 surec.BeginErrorReadLine();
                 bool gitti = acildi.Wait(TimeSpan.FromSeconds(60));
                 surec.Kill();
+                surec.WaitForExit();
                 Assert.True(gitti);
             }
             Assert.True(File.Exists(Path.Combine(veri, "CaldeTra", "yerel-" + Yapilandirma.Surum, "WebView2Loader.dll")));
