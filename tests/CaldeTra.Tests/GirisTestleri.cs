@@ -12,7 +12,7 @@ namespace CaldeTra.Tests
     /// <summary>Jobs 8 to 10: Google sign-in, the session handover and the update check.</summary>
     public class GirisTestleri
     {
-        private const string Sohbet = "<html><head><title>Sohbet</title></head><body><p>Sohbet odası</p></body></html>";
+        private const string Sohbet = GorunumTestleri.Sohbet;
         private const string SurumBilgisi = "/indir/windows/surum.json";
         private static readonly string Jwt = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"email\":\"ayse@ornek.example\"}"))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".imza";

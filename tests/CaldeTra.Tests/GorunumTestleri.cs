@@ -11,7 +11,7 @@ namespace CaldeTra.Tests
     /// <summary>Jobs 2 to 7: the web view in a real AnaPencere, with the site served from this machine.</summary>
     public class GorunumTestleri
     {
-        private const string Sohbet = "<html><head><title>Sohbet</title></head><body><p>Sohbet odası</p></body></html>";
+        internal const string Sohbet = "<html><head><title>Sohbet</title></head><body><p>Sohbet odası</p></body></html>";
         private const string Profil = "<html><body><p>Profil sayfası</p></body></html>";
         private const string Ulasilamadi = "CaldeTra'a ulaşılamadı";
 

@@ -126,7 +126,8 @@ namespace CaldeTra.Tests
         {
             for (int i = 0; i < yolVeGovde.Length; i += 2) sayfalar[yolVeGovde[i]] = yolVeGovde[i + 1];
             dinleyici.Start();
-            Dinle();
+            // One blocking thread: Mono's async sockets now and then never complete here.
+            new Thread(Dinle) { IsBackground = true }.Start();
         }
 
         /// <summary>Bu yola gelen isteklerin başlıkları.</summary>
@@ -135,44 +136,35 @@ namespace CaldeTra.Tests
             lock (istekler) return istekler.Where(i => i.StartsWith("GET " + yol + " ")).ToArray();
         }
 
-        private async void Dinle()
+        private void Dinle()
         {
             while (true)
             {
                 TcpClient baglanti;
-                try { baglanti = await dinleyici.AcceptTcpClientAsync(); }
+                try { baglanti = dinleyici.AcceptTcpClient(); }
                 catch { return; }
-                Isle(baglanti);
-            }
-        }
-
-        private async void Isle(TcpClient baglanti)
-        {
-            try
-            {
-                using (baglanti)
-                using (var akis = new SslStream(baglanti.GetStream()))
+                try
                 {
-                    await akis.AuthenticateAsServerAsync(sertifika);
-                    string istek = "";
-                    var tampon = new byte[8192];
-                    while (!istek.Contains("\r\n\r\n"))
+                    using (baglanti)
+                    using (var akis = new SslStream(baglanti.GetStream()))
                     {
-                        int d = await akis.ReadAsync(tampon, 0, tampon.Length);
-                        if (d == 0) return;
-                        istek += Encoding.ASCII.GetString(tampon, 0, d);
+                        akis.AuthenticateAsServer(sertifika);
+                        string istek = "";
+                        var tampon = new byte[8192];
+                        for (int d = 1; d > 0 && !istek.Contains("\r\n\r\n"); istek += Encoding.ASCII.GetString(tampon, 0, d))
+                            d = akis.Read(tampon, 0, tampon.Length);
+                        lock (istekler) istekler.Add(istek);
+                        string govde;
+                        bool var = sayfalar.TryGetValue(istek.Split(' ')[1], out govde);
+                        var veri = Encoding.UTF8.GetBytes(govde ?? "");
+                        var baslik = Encoding.ASCII.GetBytes((var ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
+                            + veri.Length + "\r\nConnection: close\r\n\r\n");
+                        akis.Write(baslik, 0, baslik.Length);
+                        akis.Write(veri, 0, veri.Length);
                     }
-                    lock (istekler) istekler.Add(istek);
-                    string govde;
-                    bool var = sayfalar.TryGetValue(istek.Split(' ')[1], out govde);
-                    var veri = Encoding.UTF8.GetBytes(govde ?? "");
-                    var baslik = Encoding.ASCII.GetBytes((var ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
-                        + veri.Length + "\r\nConnection: close\r\n\r\n");
-                    await akis.WriteAsync(baslik, 0, baslik.Length);
-                    await akis.WriteAsync(veri, 0, veri.Length);
                 }
+                catch { }
             }
-            catch { }
         }
 
         public void Dispose() { dinleyici.Stop(); }
