@@ -49,8 +49,8 @@ namespace CaldeTra.Tests
             return c;
         }
 
-        public static T UI<T>(Func<T> is_) { return (T)kopru.Invoke(is_); }
-        public static void UI(Action is_) { kopru.Invoke(is_); }
+        public static T UI<T>(Func<T> islem) { return (T)kopru.Invoke(islem); }
+        public static void UI(Action islem) { kopru.Invoke(islem); }
 
         public static void Bekle(Func<bool> kosul)
         {
@@ -126,7 +126,7 @@ namespace CaldeTra.Tests
         {
             for (int i = 0; i < yolVeGovde.Length; i += 2) sayfalar[yolVeGovde[i]] = yolVeGovde[i + 1];
             dinleyici.Start();
-            // One blocking thread: Mono's async sockets now and then never complete here.
+            // One blocking thread: with an async server a page load now and then never ended under Mono.
             new Thread(Dinle) { IsBackground = true }.Start();
         }
 
