@@ -134,8 +134,8 @@ namespace CaldeTra
                     var tampon = new byte[65536];
                     // A single read of up to 64 KB. Only the request line is used, e.g. "GET
                     // /giris/<id>/jeton?... HTTP/1.1".
-                    int d = await akis.ReadAsync(tampon, 0, tampon.Length);
-                    string istek = Encoding.UTF8.GetString(tampon, 0, d);
+                    int okunan = await akis.ReadAsync(tampon, 0, tampon.Length);
+                    string istek = Encoding.UTF8.GetString(tampon, 0, okunan);
                     string ilk = istek.Split(new[] { "\r\n" }, StringSplitOptions.None)[0];
                     var parcalar = ilk.Split(' ');
                     string adres = parcalar.Length > 1 ? parcalar[1] : "";
@@ -235,13 +235,13 @@ namespace CaldeTra
                 return;
             }
             // If expires_in is missing or not an integer, 3600 seconds is used.
-            int suSaniye = alanlar.TryGetValue("expires_in", out sure) && int.TryParse(sure, out int sayi) ? sayi : 3600;
+            int sureSaniye = alanlar.TryGetValue("expires_in", out sure) && int.TryParse(sure, out int sayi) ? sayi : 3600;
 
             oturumHazir(new Oturum
             {
                 Erisim = jeton,
                 Yenileme = yenileme,
-                Sure = suSaniye,
+                Sure = sureSaniye,
                 Eposta = JwtEposta(jeton) ?? ""
             });
         }
