@@ -63,10 +63,9 @@ namespace CaldeTra
                 return;
             }
             int port = ((System.Net.IPEndPoint)dinleyici.LocalEndpoint).Port;
-            string gidecek = Yapilandirma.SupabaseAdresi + "/auth/v1/authorize?provider=google&redirect_to="
-                           + Uri.EscapeDataString("http://127.0.0.1:" + port + yol);
-            acilacakAdres = gidecek;
-            Program.TarayicidaAc(gidecek);
+            acilacakAdres = Yapilandirma.SupabaseAdresi + "/auth/v1/authorize?provider=google&redirect_to="
+                          + Uri.EscapeDataString("http://127.0.0.1:" + port + yol);
+            Program.TarayicidaAc(acilacakAdres);
             // Not awaited. The loop runs until its listener is stopped.
             Dinle(dinleyici);
             BeklemeGoster();
