@@ -151,13 +151,13 @@ namespace CaldeTra.Tests
                         akis.AuthenticateAsServer(sertifika);
                         string istek = "";
                         var tampon = new byte[8192];
-                        for (int d = 1; d > 0 && !istek.Contains("\r\n\r\n"); istek += Encoding.ASCII.GetString(tampon, 0, d))
-                            d = akis.Read(tampon, 0, tampon.Length);
+                        for (int okunan = 1; okunan > 0 && !istek.Contains("\r\n\r\n"); istek += Encoding.ASCII.GetString(tampon, 0, okunan))
+                            okunan = akis.Read(tampon, 0, tampon.Length);
                         lock (istekler) istekler.Add(istek);
                         string govde;
-                        bool var = sayfalar.TryGetValue(istek.Split(' ')[1], out govde);
+                        bool bulundu = sayfalar.TryGetValue(istek.Split(' ')[1], out govde);
                         var veri = Encoding.UTF8.GetBytes(govde ?? "");
-                        var baslik = Encoding.ASCII.GetBytes((var ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
+                        var baslik = Encoding.ASCII.GetBytes((bulundu ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
                             + veri.Length + "\r\nConnection: close\r\n\r\n");
                         akis.Write(baslik, 0, baslik.Length);
                         akis.Write(veri, 0, veri.Length);
